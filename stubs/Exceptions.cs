@@ -1,0 +1,20 @@
+// Stand-in for the Xceed.Utils.Exceptions library, which can't be had: each call throws the
+// framework's exception of that name.
+using System;
+using System.ComponentModel;
+
+namespace Xceed.Utils.Exceptions
+{
+  public static class ThrowException
+  {
+    public static void ThrowArgumentOutOfRangeException( string paramName, object actualValue, string message )
+    {
+      throw new ArgumentOutOfRangeException( paramName, actualValue, message );
+    }
+
+    public static void ThrowLicenseException( Type type, object instance, string message )
+    {
+      throw new LicenseException( type, instance, message );
+    }
+  }
+}
