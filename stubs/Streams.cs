@@ -28,14 +28,6 @@ namespace Xceed.Utils.Streams
 
     public bool Transient { get; set; }
 
-    protected Stream InnerStream
-    {
-      get
-      {
-        return m_innerStream;
-      }
-    }
-
     public override bool CanRead { get { return m_innerStream.CanRead; } }
     public override bool CanSeek { get { return m_innerStream.CanSeek; } }
     public override bool CanWrite { get { return m_innerStream.CanWrite; } }
