@@ -256,13 +256,13 @@ namespace Xceed.Compression.Formats
       {
         if( disposing )
         {
-          // The body stream is closed before the footer is written, so compressed data is flushed
-          // and checksums are final when WriteFooter reads them.
-          if( m_innerStream != null )
-            m_innerStream.Close();
-
           try
           {
+            // The body stream is closed before the footer is written, so compressed data is flushed
+            // and checksums are final when WriteFooter reads them.
+            if( m_innerStream != null )
+              m_innerStream.Close();
+
             // The footer is written only if a write has started. A stream that was never written
             // to produces no header and no footer.
             if( !m_firstWrite )
@@ -270,7 +270,8 @@ namespace Xceed.Compression.Formats
           }
           finally
           {
-            // Runs even if WriteFooter throws, so the wrapped stream is always released.
+            // Runs even if closing the body or WriteFooter throws, so the wrapped stream is always
+            // released.
             m_headerFooterStream.Close();
           }
         }

@@ -127,9 +127,9 @@ namespace Xceed.Compression.Formats
         ManagedLZMADecompressor decompressor = new ManagedLZMADecompressor( -1, -1, LZMAHeaderType.LZMAHeaderLZHAM );
         decompressor.SetLZMAProperties( data );
 
-        // The result of this read is not checked, so a header cut short after the properties
-        // leaves the size bytes partly zero.
         bytesRead = this.Read( stream, data, 5, 8 );
+        if( bytesRead < 8 )
+          throw new IOException( "There is not enough data in the stream to read a proper LZMA header." );
         decompressor.UncompressedSize = BitConverter.ToInt64( data, 5 );
 
         CompressedStream compressedStream = new CompressedStream( stream, decompressor );

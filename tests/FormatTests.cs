@@ -113,6 +113,9 @@ namespace Xceed.Compression.Formats.Tests
         Assert.Equal( s_data, ReadAll( stream ) );
 
       Assert.Equal( s_data, LZMACompressedStream.Decompress( LZMACompressedStream.Compress( s_data ) ) );
+
+      // The header of a 256-byte input, cut after the first byte of the 8-byte size field.
+      Assert.Throws<IOException>( () => LZMACompressedStream.Decompress( new byte[] { bytes[ 0 ], bytes[ 1 ], bytes[ 2 ], bytes[ 3 ], bytes[ 4 ], 0 } ) );
     }
 
     [Fact]
@@ -133,12 +136,33 @@ namespace Xceed.Compression.Formats.Tests
     }
 
     [Fact]
-    public void ReadingAfterWritingThrows()
+    public void WritingStreamRefusesReadsAndClosesOnFailedFlush()
     {
       using( GZipCompressedStream stream = new GZipCompressedStream( new MemoryStream() ) )
       {
         stream.Write( s_data, 0, 10 );
         Assert.Throws<InvalidOperationException>( () => stream.Read( new byte[ 10 ], 0, 10 ) );
+      }
+
+      FailingStream output = new FailingStream();
+      GZipCompressedStream failing = new GZipCompressedStream( output );
+      failing.Write( s_data, 0, s_data.Length );
+      output.Fail = true;
+
+      Assert.Throws<IOException>( () => failing.Dispose() );
+      Assert.False( output.CanWrite );
+    }
+
+    private class FailingStream : MemoryStream
+    {
+      public bool Fail;
+
+      public override void Write( byte[] buffer, int offset, int count )
+      {
+        if( this.Fail )
+          throw new IOException( "Write failed." );
+
+        base.Write( buffer, offset, count );
       }
     }
 
