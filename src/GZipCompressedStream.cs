@@ -135,7 +135,6 @@ namespace Xceed.Compression.Formats
       if( count > ( buffer.Length - offset ) )
         ThrowException.ThrowArgumentOutOfRangeException( "count", count, "The count parameter exceeds the buffer's remaining length after offset." );
 
-      byte[] compressedBuffer;
       MemoryStream compressedStream = new MemoryStream();
 
       using( GZipCompressedStream stream = new GZipCompressedStream( compressedStream, level ) ) //a valid Compress key is required to execute this line
@@ -144,9 +143,7 @@ namespace Xceed.Compression.Formats
         stream.Transient = true;
       }
 
-      compressedBuffer = compressedStream.ToArray();
-
-      return compressedBuffer;
+      return compressedStream.ToArray();
     }
 
     static public byte[] Decompress( byte[] buffer )
@@ -171,8 +168,6 @@ namespace Xceed.Compression.Formats
       if( count > ( buffer.Length - offset ) )
         ThrowException.ThrowArgumentOutOfRangeException( "count", count, "The count parameter exceeds the buffer's remaining length after offset." );
 
-      byte[] decompressedBuffer = new byte[0];
-
       using( MemoryStream compressedStream = new MemoryStream( buffer, offset, count ) )
       {
         using( MemoryStream decompressedStream = new MemoryStream() )
@@ -187,11 +182,9 @@ namespace Xceed.Compression.Formats
               decompressedStream.Write( temporaryBuffer, 0, read );
             }
           }
-          decompressedBuffer = decompressedStream.ToArray();
+          return decompressedStream.ToArray();
         }
       }
-
-      return decompressedBuffer;
     }
 
     #endregion public methods
@@ -315,8 +308,7 @@ namespace Xceed.Compression.Formats
               crc32 = ChecksumStream.CalculateCrc32( bytesWithTerminatingByte, 0, bytesWithTerminatingByte.Length, crc32 );
 
             //no BOM
-            Encoding encoding = Encoding.Default;
-            m_gzipHeader.FileName = encoding.GetString( bytes, 0, bytes.Length );
+            m_gzipHeader.FileName = Encoding.Default.GetString( bytes, 0, bytes.Length );
           }
         }
 
@@ -340,8 +332,7 @@ namespace Xceed.Compression.Formats
               crc32 = ChecksumStream.CalculateCrc32( bytesWithTerminatingByte, 0, bytesWithTerminatingByte.Length, crc32 );
 
             //no BOM
-            Encoding encoding = Encoding.Default;
-            m_gzipHeader.Comment = encoding.GetString( bytes, 0, bytes.Length );
+            m_gzipHeader.Comment = Encoding.Default.GetString( bytes, 0, bytes.Length );
           }
         }
 
@@ -467,9 +458,7 @@ namespace Xceed.Compression.Formats
         if( isFilename )
         {
           //no BOM
-          Encoding encoding = Encoding.Default;
-
-          byte[] fileBytes = encoding.GetBytes( m_gzipHeader.FileName );
+          byte[] fileBytes = Encoding.Default.GetBytes( m_gzipHeader.FileName );
           byte[] fileBytesWithTerminatingByte = new byte[ fileBytes.Length + 1 ];
           fileBytes.CopyTo( fileBytesWithTerminatingByte, 0 );
 
@@ -482,9 +471,7 @@ namespace Xceed.Compression.Formats
         if( isComment )
         {
           //no BOM
-          Encoding encoding = Encoding.Default;
-
-          byte[] commentBytes = encoding.GetBytes( m_gzipHeader.Comment );
+          byte[] commentBytes = Encoding.Default.GetBytes( m_gzipHeader.Comment );
           byte[] commentBytesWithTerminatingByte = new byte[ commentBytes.Length + 1 ];
           commentBytes.CopyTo( commentBytesWithTerminatingByte, 0 );
 

@@ -49,7 +49,6 @@ namespace Xceed.Compression.Formats
       if( count > ( buffer.Length - offset ) )
         ThrowException.ThrowArgumentOutOfRangeException( "count", count, "The count parameter exceeds the buffer's remaining length after offset." );
 
-      byte[] compressedBuffer;
       MemoryStream compressedStream = new MemoryStream();
 
       using( LZMACompressedStream stream = new LZMACompressedStream( compressedStream ) ) //a valid Compress key is required to execute this line
@@ -60,9 +59,7 @@ namespace Xceed.Compression.Formats
         stream.Transient = true;
       }
 
-      compressedBuffer = compressedStream.ToArray();
-
-      return compressedBuffer;
+      return compressedStream.ToArray();
     }
 
     public static byte[] Decompress( byte[] buffer )
@@ -87,8 +84,6 @@ namespace Xceed.Compression.Formats
       if( count > ( buffer.Length - offset ) )
         ThrowException.ThrowArgumentOutOfRangeException( "count", count, "The count parameter exceeds the buffer's remaining length after offset." );
 
-      byte[] decompressedBuffer = new byte[0];
-
       using( MemoryStream compressedStream = new MemoryStream( buffer, offset, count ) )
       {
         using( MemoryStream decompressedStream = new MemoryStream() )
@@ -103,11 +98,9 @@ namespace Xceed.Compression.Formats
               decompressedStream.Write( temporaryBuffer, 0, read );
             }
           }
-          decompressedBuffer = decompressedStream.ToArray();
+          return decompressedStream.ToArray();
         }
       }
-
-      return decompressedBuffer;
     }
 
     protected override Stream ReadHeader( Stream stream )
