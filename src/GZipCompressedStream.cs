@@ -256,10 +256,10 @@ namespace Xceed.Compression.Formats
         hasFilename = ( ( headerbytes[ 3 ] & HasFilenameBit ) != 0 );
         hasComment = ( ( headerbytes[ 3 ] & HasCommentBit ) != 0 );
 
-        UInt32 filetimeSecs = BitConverter.ToUInt32( headerbytes, 4 );
+        UInt32 lastWriteUnixTime = BitConverter.ToUInt32( headerbytes, 4 );
         // Converts seconds since 1970 to 100 ns ticks since 1601. For example, 1 second becomes
         // 10,000,000 + 116444736000000000.
-        long lastWriteFileTime = ( filetimeSecs * 10000000L ) + 116444736000000000; // File times use an epoch of 1/1/1601 but gzip uses 1/1/1970
+        long lastWriteFileTime = ( lastWriteUnixTime * 10000000L ) + 116444736000000000; // File times use an epoch of 1/1/1601 but gzip uses 1/1/1970
         m_gzipHeader.LastWriteDateTime = DateTime.FromFileTime( lastWriteFileTime ).ToLocalTime();
 
         if( m_gzipHeader.HasHeaderChecksum )
@@ -374,9 +374,9 @@ namespace Xceed.Compression.Formats
     protected override Stream WriteHeader( Stream stream )
     {
       byte[] headerbytes = new byte[ 10 ];
-      bool isExtraHeader = false;
-      bool isFilename = false;
-      bool isComment = false;
+      bool hasExtraHeader = false;
+      bool hasFilename = false;
+      bool hasComment = false;
       int crc32 = 0;
       TransientStream transientStream = new TransientStream( stream );
       BinaryWriter binaryWriter = new BinaryWriter( transientStream );
@@ -401,19 +401,19 @@ namespace Xceed.Compression.Formats
         // clear, since GZipHeader turns null into empty.
         if( m_gzipHeader.ExtraHeader.Length > 0 )
         {
-          isExtraHeader = true;
+          hasExtraHeader = true;
           headerbytes[ 3 ] |= HasExtraHeaderBit;
         }
 
         if( m_gzipHeader.FileName.Length > 0 )
         {
-          isFilename = true;
+          hasFilename = true;
           headerbytes[ 3 ] |= HasFilenameBit;
         }
 
         if( m_gzipHeader.Comment.Length > 0 )
         {
-          isComment = true;
+          hasComment = true;
           headerbytes[ 3 ] |= HasCommentBit;
         }
 
@@ -421,10 +421,10 @@ namespace Xceed.Compression.Formats
         long lastWriteFileTime = utcLastWrite.ToFileTime();
 
         // File times use an epoch of 1/1/1601 but gzip uses 1/1/1970
-        UInt32 lastWriteDateTime = (UInt32)( ( lastWriteFileTime - 116444736000000000 ) / 10000000 );
+        UInt32 lastWriteUnixTime = (UInt32)( ( lastWriteFileTime - 116444736000000000 ) / 10000000 );
 
-        byte[] lwd = BitConverter.GetBytes( lastWriteDateTime );
-        lwd.CopyTo( headerbytes, 4 );
+        byte[] lastWriteUnixTimeData = BitConverter.GetBytes( lastWriteUnixTime );
+        lastWriteUnixTimeData.CopyTo( headerbytes, 4 );
 
         //no extra flags
         headerbytes[ 8 ] = 0;
@@ -437,7 +437,7 @@ namespace Xceed.Compression.Formats
         if( m_gzipHeader.HasHeaderChecksum )
           crc32 = ChecksumStream.CalculateCrc32( headerbytes, 0, headerbytes.Length, crc32 );
 
-        if( isExtraHeader )
+        if( hasExtraHeader )
         {
           // Extra data longer than 65535 bytes is truncated by this cast in the size and checksum,
           // but all of it is still written.
@@ -455,7 +455,7 @@ namespace Xceed.Compression.Formats
           binaryWriter.Write( m_gzipHeader.ExtraHeader );
         }
 
-        if( isFilename )
+        if( hasFilename )
         {
           //no BOM
           byte[] fileBytes = Encoding.Default.GetBytes( m_gzipHeader.FileName );
@@ -468,7 +468,7 @@ namespace Xceed.Compression.Formats
           binaryWriter.Write( fileBytesWithTerminatingByte );
         }
 
-        if( isComment )
+        if( hasComment )
         {
           //no BOM
           byte[] commentBytes = Encoding.Default.GetBytes( m_gzipHeader.Comment );

@@ -139,12 +139,12 @@ namespace Xceed.Compression.Formats
       // The end marker is always forced on, because the size field written below is -1 (unknown
       // length). The caller's options object is changed too.
       m_options.UseEndOfStreamMarker = true;
-      byte[] tmp = null;
+      byte[] output = null;
 
       ManagedLZMACompressor compressor = new ManagedLZMACompressor( m_options, LZMAHeaderType.LZMAHeaderLZHAM );
       // Compressing an empty final-false block starts the encoder so its properties are available
       // to write.
-      compressor.Compress( null, 0, 0, false, ref tmp );
+      compressor.Compress( null, 0, 0, false, ref output );
 
       compressor.WriteLZMAProperties( stream );
 
